@@ -26,10 +26,11 @@ namespace evleren
     {
         private static readonly HttpClient client = new HttpClient();
         private const string LauncherVersion = "1.0.2";
-        private const string LauncherVersionUrl = "https://api.launcher.example/api/launcher_version.php";
-        private const string LauncherDownloadUrl = "https://launcher.example/launcher.exe";
-        private const string GamesListUrl = "https://api.launcher.example/api/games.json";
-        private const string AuthUrl = "https://api.launcher.example/api/auth.php";
+        private static readonly string Server = Environment.GetEnvironmentVariable("LAUNCHER_SERVER");
+        private static readonly string LauncherVersionUrl = (Server ?? "https://api.launcher.example") + "/api/launcher_version.php";
+        private static readonly string LauncherDownloadUrl = (Server ?? "https://launcher.example") + "/launcher.exe";
+        private static readonly string GamesListUrl = (Server ?? "https://api.launcher.example") + "/api/games.json";
+        private static readonly string AuthUrl = (Server ?? "https://api.launcher.example") + "/api/auth.php";
 
         static async Task Main(string[] args)
         {
