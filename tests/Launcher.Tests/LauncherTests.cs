@@ -27,11 +27,12 @@ namespace Launcher.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            string server = "http://127.0.0.1:" + port;
             StandIn.Start(port, Root);
             Directory.CreateDirectory(Path.Combine(Root, "api"));
-            Environment.SetEnvironmentVariable("LAUNCHER_SERVER", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("LAUNCHER_SERVER", server);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
-            return "http://127.0.0.1:" + port;
+            return server;
         }
 
         static MethodInfo Method(string name) => Program.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
