@@ -213,9 +213,9 @@ namespace evleren
         {
             try {
                 var c = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("action", act), new KeyValuePair<string, string>("username", u), new KeyValuePair<string, string>("password", p), new KeyValuePair<string, string>("token", t) });
-                string r = (await (await client.PostAsync(AuthUrl, c)).Content.ReadAsStringAsync()).Trim();
+                string r = (await (await client.PostAsync(AuthUrl, c)).EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Trim();
                 if (r == "ok") return true;
-                if (r.Length > 20) { File.WriteAllText(GetSessionPath(), r); return true; }
+                if (r.Length > 20 && !r.Any(char.IsWhiteSpace)) { File.WriteAllText(GetSessionPath(), r); return true; }
             } catch { }
             return false;
         }
