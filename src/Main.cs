@@ -58,9 +58,9 @@ namespace evleren
                     for (int i = 0; i < games.Count; i++)
                     {
                         string localVer = File.Exists(Path.Combine(FindGamePath(games[i].folder), "version.txt")) ? File.ReadAllText(Path.Combine(FindGamePath(games[i].folder), "version.txt")).Trim() : "Нет";
-                        string bv = (await client.GetStringAsync(games[i].version_url)).Trim();
-                        string bs = localVer == bv ? "OK" : "ОБНОВИТЬ";
-                        Console.WriteLine(i + 1 + ". " + games[i].name + " | v" + localVer + " | [" + bs + "]");
+                        string serverVer = (await client.GetStringAsync(games[i].version_url)).Trim();
+                        string status = localVer == serverVer ? "OK" : "ОБНОВИТЬ";
+                        Console.WriteLine(i + 1 + ". " + games[i].name + " | v" + localVer + " | [" + status + "]");
                     }
 
                     Console.WriteLine("----------------------------------------------------------");
